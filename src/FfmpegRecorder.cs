@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using AX.Media;
 
 namespace AX;
 
@@ -196,6 +197,57 @@ public sealed class FfmpegRecorder : IDisposable
     /// 1.
     /// </summary>
     public static double GpuZeroLag(int fps) => 1d / Math.Max(1, fps) + 0.004;
+
+    /// <summary>
+    /// 녹화를 시작한다. ddagrab(출력 전체나 큰 영역), 화면 복제, gdigrab 순으로 해 보고, 처음 실패한 까닭은
+    /// FallbackReason 에 남긴다. 모두 실패하면 false.
+    /// </summary>
+    public bool Start(ScreenRegion region, int fps, string videoPath)
+    {
+        VideoPath = videoPath;
+        _region = region;
+        LastError = FallbackReason = null;
+        _pausedSince = -1;
+        _pausedTotal = 0;
+        var size = $"{region.Width}x{region.Height}";
+        var rate = fps.ToString(CultureInfo.InvariantCulture);
+        string[] output = ["-c:v", "h264_nvenc", "-progress", "pipe:1", "-f", "mp4", "-y", videoPath];
+
+        bool Try(string backend, IEnumerable<string> arguments, DesktopCapture? capture = null)
+        {
+            LastError = null;
+            if (Launch(["-hide_banner", "-nostats", .. arguments], capture))
+            {
+                Backend = backend;
+                return true;
+            }
+            capture?.Dispose();
+            FallbackReason ??= LastError;
+            return false;
+        }
+
+        var located = DisplayOutputs.Locate(region);
+        if (located is { } gpu && (DisplayOutputs.IsWholeOutput(region) || (long)region.Width * region.Height >= LargeRegionPixels))
+        {
+            _commandPause = true;
+            _zeroLag = GpuZeroLag(fps);
+            var source = $"ddagrab=output_idx={gpu.Index}:framerate={rate}:offset_x={gpu.CropX}:offset_y={gpu.CropY}:video_size={size}";
+            if (Try("ddagrab", ["-filter_complex", source + "," + PauseFilter, .. output])) return true;
+        }
+        if (located is { } duplicated)
+        {
+            _commandPause = false;
+            _zeroLag = 0;
+            var capture = new DesktopCapture(duplicated.Index, region, fps, Clock);
+            if (Try("duplication", ["-f", "rawvideo", "-pix_fmt", "bgra", "-video_size", size, "-framerate", rate, "-i", "pipe:0",
+                    "-pix_fmt", "yuv420p", .. output], capture)) return true;
+        }
+        _commandPause = true;
+        _zeroLag = 0;
+        return Try("gdigrab", ["-f", "gdigrab", "-framerate", rate, "-offset_x", region.X.ToString(CultureInfo.InvariantCulture),
+            "-offset_y", region.Y.ToString(CultureInfo.InvariantCulture), "-video_size", size, "-i", "desktop",
+            "-vf", PauseFilter, "-pix_fmt", "yuv420p", .. output]);
+    }
 
     bool Launch(IEnumerable<string> arguments, DesktopCapture? capture = null)
     {
