@@ -167,6 +167,7 @@ public sealed class DesktopCapture : IDisposable
         {
             LostReason = "화면 복제를 잃었습니다(화면 모드 변경이나 보안 데스크톱)";
             Lost = true;
+            _retryAt = _clock.Elapsed.TotalSeconds + 0.5;
             _duplication.Dispose();
             _duplication = null;
             return false;
