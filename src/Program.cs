@@ -16,7 +16,7 @@ public static class Program
 
     public static async Task<int> Main(string[] args)
     {
-        var numbers = args.Skip(2).Take(5).Select(a => int.TryParse(a, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : (int?)null).ToList();
+        var numbers = args.Skip(2).Take(4).Select(a => int.TryParse(a, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : (int?)null).ToList();
         switch (args)
         {
             case ["outputs"]:
@@ -26,7 +26,7 @@ public static class Program
             case ["meter", "system" or "mic", ..] when args.Length <= 3:
                 Meter(args[1] == "mic", args.ElementAtOrDefault(2));
                 return 0;
-            case ["record", _, _, _, _, _, ..] when args.Length <= 9 && numbers.Take(4).All(n => n is not null):
+            case ["record", _, _, _, _, _, ..] when args.Length <= 9 && numbers.All(n => n is not null):
                 var fps = 30;
                 var rest = args.Skip(6).ToList();
                 if (rest.Count > 0 && int.TryParse(rest[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var given))

@@ -43,7 +43,6 @@ public class AudioTests
         var path = Path.Combine(Stage.Work, "switch.wav");
         var capture = new AudioCapture();
         capture.Start(path, microphone: false, deviceId: "b");
-        var run = System.Diagnostics.Stopwatch.StartNew();
         Thread.Sleep(500);
 
         File.Move(chosen, chosen + ".away");
@@ -52,7 +51,8 @@ public class AudioTests
         File.Move(chosen + ".away", chosen);
         Stage.WaitUntil(() => capture.Parts.Count == 3 && capture.Error is null);
         Thread.Sleep(500);
-        var ran = run.Elapsed.TotalSeconds;
+        // The capture's own clock, so that a slow first start does not count.
+        var ran = capture.Elapsed.TotalSeconds;
         await capture.StopAsync();
 
         var parts = capture.Parts.Select(p => p.Item1).ToList();
