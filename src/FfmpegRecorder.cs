@@ -308,6 +308,8 @@ public sealed class FfmpegRecorder : IDisposable
             {
                 if (process.HasExited)
                 {
+                    // The exit can be seen before the last stderr lines arrive; this waits for them.
+                    process.WaitForExit();
                     LastError ??= $"FFmpeg가 종료되었습니다. ExitCode={process.ExitCode}";
                     capture?.Stop();
                     Abandon(process);

@@ -5,52 +5,80 @@ namespace AX.Tests;
 
 public class ProgramTests
 {
-    /// <summary>Runs AX; once it says how it records, types the lines a second apart.</summary>
-    static (int Code, string Output) Run(string[] lines, params string[] args)
+    /// <summary>AX run as a process, each line it prints kept with the second it came.</summary>
+    sealed class Session
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AX.dll"));
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var output = new System.Text.StringBuilder();
-        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        if (lines.Length > 0) Stage.WaitUntil(() => { lock (output) return output.ToString().Contains("녹화 방식"); }, 20);
-        foreach (var line in lines)
+        readonly Process _process;
+        readonly Stopwatch _clock = Stopwatch.StartNew();
+        readonly List<(double At, string Line)> _lines = [];
+
+        public Session(params string[] args)
         {
-            Thread.Sleep(1000);
-            process.StandardInput.WriteLine(line);
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AX.dll"));
+            foreach (var arg in args) info.ArgumentList.Add(arg);
+            _process = Process.Start(info)!;
+            _process.OutputDataReceived += (_, e) => { lock (_lines) _lines.Add((_clock.Elapsed.TotalSeconds, e.Data ?? "")); };
+            _process.ErrorDataReceived += (_, e) => { lock (_lines) _lines.Add((_clock.Elapsed.TotalSeconds, e.Data ?? "")); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
         }
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(60000));
-        process.WaitForExit();
-        lock (output) return (process.ExitCode, output.ToString());
+
+        public string Output { get { lock (_lines) return string.Join("\n", _lines.Select(l => l.Line)); } }
+
+        /// <summary>The second at which a line with this text came.</summary>
+        public double WaitFor(string text)
+        {
+            double? at = null;
+            Stage.WaitUntil(() => { lock (_lines) at = _lines.FirstOrDefault(l => l.Line.Contains(text)).At; return at > 0; }, 20);
+            return at!.Value;
+        }
+
+        public double Type(string line)
+        {
+            _process.StandardInput.WriteLine(line);
+            return _clock.Elapsed.TotalSeconds;
+        }
+
+        public int End()
+        {
+            _process.StandardInput.Close();
+            Assert.True(_process.WaitForExit(60000));
+            _process.WaitForExit();
+            return _process.ExitCode;
+        }
     }
 
     [Fact]
     public void ARecordSessionPausesMovesStopsAndSavesVideoAndSound()
     {
         var video = Path.Combine(Stage.Work, "session.mp4");
-        var (code, output) = Run(["p", "m 900 300", "p", "q"], "record", video, "700", "100", "160", "120", "30", "system");
+        var session = new Session("record", video, "700", "100", "160", "120", "30", "system");
+        var started = session.WaitFor("녹화 방식: duplication");
+        Thread.Sleep(1000);
+        session.Type("p");
+        var paused = session.WaitFor("Pausing → Paused");
+        Thread.Sleep(1500);
+        session.Type("m 900 300");
+        session.Type("p");
+        var resumed = session.WaitFor("Resuming → Recording");
+        Thread.Sleep(1000);
+        var stopped = session.Type("q");
 
-        Assert.Equal(0, code);
-        Assert.Contains("녹화 방식: duplication", output);
-        Assert.Contains("Paused → Resuming", output);
-        Assert.Contains("영역을 900,300 으로 옮겼습니다.", output);
-        Assert.Contains("저장했습니다: " + video, output);
-        Assert.Contains("Stopping → Idle", output);
-        // Four seconds of typing, two of them paused.
-        Assert.InRange(Stage.Seconds(video), 1.7, 2.6);
+        Assert.Equal(0, session.End());
+        Assert.Contains("영역을 900,300 으로 옮겼습니다.", session.Output);
+        Assert.Contains("저장했습니다: " + video, session.Output);
+        Assert.Contains("Stopping → Idle", session.Output);
+        var recorded = stopped - started - (resumed - paused);
+        Assert.InRange(Stage.Seconds(video), recorded - 0.4, recorded + 0.4);
         Assert.InRange(Stage.Seconds(Path.ChangeExtension(video, ".wav")), Stage.Seconds(video) - 0.5, Stage.Seconds(video) + 0.5);
     }
 
     [Fact]
     public void AWrongCommandPrintsTheUsage()
     {
-        var (code, output) = Run([], "record", "x.mp4", "1", "2");
-        Assert.Equal(2, code);
-        Assert.Contains("사용법", output);
+        var session = new Session("record", "x.mp4", "1", "2");
+        Assert.Equal(2, session.End());
+        Assert.Contains("사용법", session.Output);
     }
 }
