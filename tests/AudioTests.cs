@@ -51,13 +51,15 @@ public class AudioTests
         File.Move(chosen + ".away", chosen);
         Stage.WaitUntil(() => capture.Parts.Count == 3 && capture.Error is null);
         Thread.Sleep(500);
-        // The capture's own clock, so that a slow first start does not count.
+        // The capture's own clock, so that a slow first start does not count; buffers still arriving
+        // while it stops may add to the end.
         var ran = capture.Elapsed.TotalSeconds;
         await capture.StopAsync();
+        var closed = capture.Elapsed.TotalSeconds;
 
         var parts = capture.Parts.Select(p => p.Item1).ToList();
         Assert.Equal(new[] { 44100, 48000, 44100 }, parts.Select(SampleRate));
-        Assert.InRange(parts.Sum(Stage.Seconds), ran - 0.1, ran + 0.1);
+        Assert.InRange(parts.Sum(Stage.Seconds), ran - 0.1, closed + 0.1);
         Assert.InRange(FilePeak(parts[1]), 0.45f, 0.55f);
     }
 

@@ -54,6 +54,7 @@ public class ProgramTests
     {
         var video = Path.Combine(Stage.Work, "session.mp4");
         var session = new Session("record", video, "700", "100", "160", "120", "30", "system");
+        var starting = session.WaitFor("Idle → Starting");
         var started = session.WaitFor("녹화 방식: duplication");
         Thread.Sleep(1000);
         session.Type("p");
@@ -69,8 +70,9 @@ public class ProgramTests
         Assert.Contains("영역을 900,300 으로 옮겼습니다.", session.Output);
         Assert.Contains("저장했습니다: " + video, session.Output);
         Assert.Contains("Stopping → Idle", session.Output);
-        var recorded = stopped - started - (resumed - paused);
-        Assert.InRange(Stage.Seconds(video), recorded - 0.4, recorded + 0.4);
+        // The video begins between Starting and the backend's line.
+        var pause = resumed - paused;
+        Assert.InRange(Stage.Seconds(video), stopped - started - pause - 0.4, stopped - starting - pause + 0.4);
         Assert.InRange(Stage.Seconds(Path.ChangeExtension(video, ".wav")), Stage.Seconds(video) - 0.5, Stage.Seconds(video) + 0.5);
     }
 
