@@ -12,6 +12,8 @@ public sealed class WavSink:IDisposable
 	private readonly FileStream _file;
 	private readonly long _dataStart;
 	private readonly Thread _thread;
+	// Drain's writes and Dispose's header patch take turns on _file.
+	private readonly object _gate=new();
 	private long _written;
 
 	public WaveFormat WaveFormat { get; }
@@ -54,8 +56,10 @@ public sealed class WavSink:IDisposable
 				// After the first write failure, further buffers are drained and returned without
 				// touching the file.
 				if(Failure==null) {
-					_file.Write(buf,0,len);
-					_written+=len;
+					lock(_gate) {
+						_file.Write(buf,0,len);
+						_written+=len;
+					}
 				}
 			} catch(Exception ex) when(ex is IOException or ObjectDisposedException or UnauthorizedAccessException) {
 				Failure=ex;
@@ -70,10 +74,10 @@ public sealed class WavSink:IDisposable
 		if(_queue.IsAddingCompleted) return; // 已经收过尾
 		_queue.CompleteAdding();
 		// If the writer thread has not finished within 15 seconds, the sizes below reflect only
-		// the bytes written so far.
+		// the bytes written so far; its later writes find the file closed and are dropped.
 		var done=_thread.Join(TimeSpan.FromSeconds(15));
 		// header 回填失败（磁盘满）必须被吞，不让 IOException 穿出停止路径
-		try {
+		lock(_gate) try {
 			using var h=new BinaryWriter(_file,System.Text.Encoding.ASCII,leaveOpen: true);
 			h.Flush();
 			var c=Interlocked.Read(ref _written);
