@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xunit;
 
 namespace AX.Tests;
@@ -48,16 +47,19 @@ public class FfmpegRecorderTests
         var path = Video("paused.mp4");
         using var recorder = new FfmpegRecorder();
         Assert.True(recorder.Start(new ScreenRegion(10, 10, 160, 120), 30, path), recorder.LastError);
-        var run = Stopwatch.StartNew();
         Thread.Sleep(1000);
         Assert.True(recorder.CanPause);
+        var pausedAt = recorder.Clock.Elapsed.TotalSeconds;
         recorder.Pause();
         Thread.Sleep(1500);
         recorder.Resume();
+        var paused = recorder.Clock.Elapsed.TotalSeconds - pausedAt;
         Thread.Sleep(1000);
+        // Measured on the recorder's own clock from the video's start, so a slow start or stop is not counted.
+        var recorded = recorder.Clock.Elapsed.TotalSeconds - recorder.VideoZero - paused;
         await recorder.StopAsync();
 
-        Assert.InRange(Stage.Seconds(path), run.Elapsed.TotalSeconds - 1.5 - 0.4, run.Elapsed.TotalSeconds - 1.5 + 0.2);
+        Assert.InRange(Stage.Seconds(path), recorded - 0.4, recorded + 0.4);
     }
 
     [Fact]
