@@ -30,10 +30,10 @@ public static class InputDesktop
         if (handle == 0) return false; // 잠금 화면·보안 데스크톱이면 열 수 없다
         try
         {
-            var name = new System.Text.StringBuilder(64);
+            var name = new StringBuilder(64);
             // Length is in bytes: 64 chars × 2 = 128. A longer name makes the call fail, which
             // gives false.
-            return GetUserObjectInformation(handle, (int)UOI_NAME, name, name.Capacity * sizeof(char), out _)
+            return GetUserObjectInformation(handle, UOI_NAME, name, name.Capacity * sizeof(char), out _)
                 && string.Equals(name.ToString(), "Default", StringComparison.OrdinalIgnoreCase);
         }
         finally { CloseDesktop(handle); }
