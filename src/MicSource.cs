@@ -161,10 +161,10 @@ public static class MicSource
 /// </summary>
 public static class AudioLevel
 {
-    public static float Peak(byte[] buffer, int bytes, NAudio.Wave.WaveFormat format)
+    public static float Peak(byte[] buffer, int bytes, WaveFormat format)
     {
         float peak = 0f;
-        if (format.BitsPerSample == 32 && format.Encoding == NAudio.Wave.WaveFormatEncoding.IeeeFloat)
+        if (format.BitsPerSample == 32 && format.Encoding == WaveFormatEncoding.IeeeFloat)
             for (int i = 0; i + 4 <= bytes; i += 4)
                 peak = Math.Max(peak, Math.Abs(BitConverter.ToSingle(buffer, i)));
         else if (format.BitsPerSample == 16)
