@@ -262,7 +262,7 @@ public sealed partial class AudioCapture : IDisposable
             lock (_gate) source = _source;
             if (source?.Loopback is { } loopback)
             {
-        loopback.StopRecording();
+                loopback.StopRecording();
                 // The wait is capped at 10 seconds, so a device that never reports its stop cannot
                 // block shutdown.
                 await source.Stopped.Task.WaitAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
