@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using AX.Media;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
